@@ -48,7 +48,7 @@ namespace Calderix.Communication {
         svrloc[16 + c] = (byte)service[c];
       }
 
-      mcast = new IPEndPoint(new IPAddress(new Byte[] { 224, 0, 1, 22 }), 427);
+      mcast = new IPEndPoint(DiscoveryAddress.Get(new IPAddress(new Byte[] { 224, 0, 1, 22 })), 427);
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace Calderix.Communication {
       this.ip = ip;
       vars = new Dictionary<String, String>();
       if (url.StartsWith("service:x-calderix://")) {
-        String[] urlPart = url.Substring(18).Split(new char[] { ';' });
+        String[] urlPart = url.Substring(21).Split(new char[] { ';' });
 
         vars = new Dictionary<string, string>();
         // Parts without '=', or with an empty key or value, are skipped. A repeated key makes Add

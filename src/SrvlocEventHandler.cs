@@ -1,0 +1,3 @@
+namespace Calderix.Communication {
+  public delegate void SrvlocEventHandler(object sender, SrvlocEventArgs e);
+}
