@@ -17,31 +17,45 @@ namespace Calderix.Communication.Tests {
       return reply;
     }
 
-    [Fact]
-    public void EachDiscoveryFindsTheDevice() {
-      using (Device device = new Device(5000, "Stage Box", TextWriter.Null)) {
-        device.Start();
+    private static Device startDevice() {
+      Device device = new Device(5000, "Stage Box", TextWriter.Null);
+      device.Start();
+      return device;
+    }
 
+    [Fact]
+    public void SrvlocFindsTheDevice() {
+      using (Device device = startDevice()) {
         Srvloc srvloc = new Srvloc();
         srvloc.Open();
-        SrvlocEventArgs slp = firstReply<SrvlocEventArgs>(add => srvloc.ServiceReply += (s, e) => add(e), srvloc.Request);
+        SrvlocEventArgs reply = firstReply<SrvlocEventArgs>(add => srvloc.ServiceReply += (s, e) => add(e), srvloc.Request);
         srvloc.Close();
-        Assert.Equal("5000", slp.Vars["x-calderix-port"]);
-        Assert.Equal("Stage Box", slp.Vars["x-calderix-product"]);
+        Assert.Equal("5000", reply.Vars["x-calderix-port"]);
+        Assert.Equal("Stage Box", reply.Vars["x-calderix-product"]);
+      }
+    }
 
+    [Fact]
+    public void UdpNodeDiscoveryFindsTheDevice() {
+      using (Device device = startDevice()) {
         UdpNodeDiscovery udp = new UdpNodeDiscovery();
         udp.Open();
-        UdpNodeDiscoveryEventArgs node = firstReply<UdpNodeDiscoveryEventArgs>(add => udp.ServiceReply += (s, e) => add(e), udp.Request);
+        UdpNodeDiscoveryEventArgs reply = firstReply<UdpNodeDiscoveryEventArgs>(add => udp.ServiceReply += (s, e) => add(e), udp.Request);
         udp.Close();
-        Assert.Equal(5000, node.Port);
-        Assert.Equal("Stage Box", node.Description);
+        Assert.Equal(5000, reply.Port);
+        Assert.Equal("Stage Box", reply.Description);
+      }
+    }
 
+    [Fact]
+    public void OptocoreDiscoveryFindsTheDevice() {
+      using (Device device = startDevice()) {
         OptocoreDiscovery optocore = new OptocoreDiscovery();
         optocore.Open();
-        OptocoreDiscoveryEventArgs board = firstReply<OptocoreDiscoveryEventArgs>(add => optocore.ServiceReply += (s, e) => add(e), optocore.Request);
+        OptocoreDiscoveryEventArgs reply = firstReply<OptocoreDiscoveryEventArgs>(add => optocore.ServiceReply += (s, e) => add(e), optocore.Request);
         optocore.Close();
-        Assert.Equal(Device.OptocorePort, board.Port);
-        Assert.Equal("Optocore (Calderix)", board.Description);
+        Assert.Equal(Device.OptocorePort, reply.Port);
+        Assert.Equal("Optocore (Calderix)", reply.Description);
       }
     }
 
