@@ -1,8 +1,4 @@
-using System;
 using System.Net;
-using System.Net.Sockets;
-using System.Threading;
-using Calderix.Common;
 
 namespace Calderix.Communication {
   /// <summary>
@@ -15,61 +11,23 @@ namespace Calderix.Communication {
     // Read-special request: command 'R', sub-command 'S', then two zero bytes.
     private static readonly byte[] readSpecial = { 0x52, 0x53, 0x00, 0x00 };
 
-    private UdpClient udpClient;
-    private IPEndPoint target;
-    private bool run;
+    private DiscoverySocket socket;
 
     public OptocoreDiscovery() {
-      target = new IPEndPoint(DiscoveryAddress.Get(IPAddress.Broadcast), OptocorePort);
+      socket = new DiscoverySocket("OptocoreDiscovery", readSpecial, OptocorePort, receive);
     }
 
     public event OptocoreDiscoveryEventHandler ServiceReply;
 
     /// <summary>
-    /// Returns false without opening anything if already running. A socket that cannot be opened
-    /// is logged.
+    /// Returns false without opening anything if already running.
     /// </summary>
     public bool Open() {
-      if (run) {
-        return false;
-      }
-
-      run = true;
-      try {
-        udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, 0)) { EnableBroadcast = true };
-        Thread thread = new Thread(new ParameterizedThreadStart(rxThreadLoop)) { Name = "OptocoreDiscovery RX Thread", IsBackground = true };
-        thread.Start(udpClient);
-      }
-      catch (Exception e) {
-        SystemLog.Instance.WriteLine(String.Format("OptocoreDiscovery failed: {0}", e.Message));
-      }
-
-      return true;
-    }
-
-    /// <summary>
-    /// Each thread reads its own socket and leaves once that socket is closed.
-    /// </summary>
-    private void rxThreadLoop(Object param) {
-      UdpClient client = (UdpClient)param;
-      IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
-
-      while (run) {
-        try {
-          receive(client.Receive(ref remote), remote);
-        }
-        catch (ObjectDisposedException) {
-          break;
-        }
-        catch { }
-      }
+      return socket.Open();
     }
 
     public void Request() {
-      try {
-        udpClient?.Send(readSpecial, readSpecial.Length, target);
-      }
-      catch { }
+      socket.Request();
     }
 
     private void receive(byte[] receiveBytes, IPEndPoint remote) {
@@ -80,12 +38,10 @@ namespace Calderix.Communication {
     }
 
     /// <summary>
-    /// run is cleared first so the receive thread leaves its loop. A second call closes nothing.
+    /// Safe to call twice.
     /// </summary>
     public void Close() {
-      run = false;
-      udpClient?.Close();
-      udpClient = null;
+      socket.Close();
     }
   }
 }

@@ -1,9 +1,6 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
-using Calderix.Common;
 
 namespace Calderix.Communication {
   /// <summary>
@@ -15,62 +12,23 @@ namespace Calderix.Communication {
     public const int DiscoveryPort = 6364;
     private const String query = "x-calderix-query";
 
-    private UdpClient udpClient;
-    private IPEndPoint target;
-    private bool run;
+    private DiscoverySocket socket;
 
     public UdpNodeDiscovery() {
-      target = new IPEndPoint(DiscoveryAddress.Get(IPAddress.Broadcast), DiscoveryPort);
+      socket = new DiscoverySocket("UdpNodeDiscovery", Encoding.ASCII.GetBytes(query), DiscoveryPort, receive);
     }
 
     public event UdpNodeDiscoveryEventHandler ServiceReply;
 
     /// <summary>
-    /// Returns false without opening anything if already running. A socket that cannot be opened
-    /// is logged.
+    /// Returns false without opening anything if already running.
     /// </summary>
     public bool Open() {
-      if (run) {
-        return false;
-      }
-
-      run = true;
-      try {
-        udpClient = new UdpClient(new IPEndPoint(IPAddress.Any, 0)) { EnableBroadcast = true };
-        Thread thread = new Thread(new ParameterizedThreadStart(rxThreadLoop)) { Name = "UdpNodeDiscovery RX Thread", IsBackground = true };
-        thread.Start(udpClient);
-      }
-      catch (Exception e) {
-        SystemLog.Instance.WriteLine(String.Format("UdpNodeDiscovery failed: {0}", e.Message));
-      }
-
-      return true;
-    }
-
-    /// <summary>
-    /// Each thread reads its own socket and leaves once that socket is closed.
-    /// </summary>
-    private void rxThreadLoop(Object param) {
-      UdpClient client = (UdpClient)param;
-      IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
-
-      while (run) {
-        try {
-          receive(client.Receive(ref remote), remote);
-        }
-        catch (ObjectDisposedException) {
-          break;
-        }
-        catch { }
-      }
+      return socket.Open();
     }
 
     public void Request() {
-      byte[] tx = Encoding.ASCII.GetBytes(query);
-      try {
-        udpClient?.Send(tx, tx.Length, target);
-      }
-      catch { }
+      socket.Request();
     }
 
     private void receive(byte[] receiveBytes, IPEndPoint remote) {
@@ -82,12 +40,10 @@ namespace Calderix.Communication {
     }
 
     /// <summary>
-    /// run is cleared first so the receive thread leaves its loop. A second call closes nothing.
+    /// Safe to call twice.
     /// </summary>
     public void Close() {
-      run = false;
-      udpClient?.Close();
-      udpClient = null;
+      socket.Close();
     }
   }
 }
