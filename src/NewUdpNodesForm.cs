@@ -351,6 +351,9 @@ namespace Calderix.Communication {
       if (disposing && components != null) {
         components.Dispose();
       }
+      srvloc?.Close();
+      optocoreDiscovery?.Close();
+      udpNodeDiscovery?.Close();
       base.Dispose(disposing);
     }
 

@@ -44,7 +44,9 @@ namespace Calderix.Communication {
     /// Rebuilding the discovery objects binds their sockets to the current local addresses.
     /// </summary>
     private void NetworkChange_NetworkAddressChanged(object sender, EventArgs e) {
-      startDiscovery();
+      lock (lockDiscoverNodes) {
+        startDiscovery();
+      }
     }
 
     /// <summary>
@@ -236,7 +238,9 @@ namespace Calderix.Communication {
     /// Returns a copy, so callers can enumerate it while nodes are added or removed.
     /// </summary>
     public List<ComNode> GetNodes() {
-      return new List<ComNode>(nodes);
+      lock (nodes) {
+        return new List<ComNode>(nodes);
+      }
     }
 
     public event NodeChangedEventHandler NewNode;
@@ -271,6 +275,8 @@ namespace Calderix.Communication {
     }
 
     public void Shutdown() {
+      NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
+      DisableDiscoverNodes();
     }
 
 

@@ -82,6 +82,9 @@ namespace Calderix.Communication {
         try {
           rx = udpClient.Receive(ref ipEndPoint);
         }
+        catch (ObjectDisposedException) {
+          break;
+        }
         catch {
           rx = null;
         }

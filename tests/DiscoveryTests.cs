@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Calderix.StandIn;
 using Xunit;
 
@@ -32,6 +34,15 @@ namespace Calderix.Communication.Tests {
         srvloc.Close();
         Assert.Equal("5000", reply.Vars["x-calderix-port"]);
         Assert.Equal("Stage Box", reply.Vars["x-calderix-product"]);
+
+        // Closed and reopened at once, here by a reply handler, the old receive thread ends instead of
+        // spinning on its closed socket.
+        srvloc.Open();
+        firstReply<SrvlocEventArgs>(add => srvloc.ServiceReply += (s, e) => { srvloc.Close(); srvloc.Open(); add(e); }, srvloc.Request);
+        TimeSpan cpu = Process.GetCurrentProcess().TotalProcessorTime;
+        Thread.Sleep(1000);
+        Assert.True(Process.GetCurrentProcess().TotalProcessorTime - cpu < TimeSpan.FromMilliseconds(500));
+        srvloc.Close();
       }
     }
 

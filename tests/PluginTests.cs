@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Calderix.StandIn;
 using Xunit;
@@ -38,6 +39,20 @@ namespace Calderix.Communication.Tests {
       plugin.RemoveNode(node);
       Assert.True(listedWhileCleared);
       Assert.DoesNotContain(plugin.GetNodes(), n => n.Info == node);
+    }
+
+    [Fact]
+    public void GetNodesCopiesWhileDiscoveryAddsNodes() {
+      Plugin plugin = start();
+      Task adding = Task.Run(() => {
+        for (int port = 1; port <= 3000; port++) {
+          plugin.AddNode(new UdpComNodeInfo("127.0.0.2", port, 0));
+        }
+      });
+      while (!adding.IsCompleted) {
+        plugin.GetNodes();
+      }
+      Assert.Equal(3000, plugin.GetNodes().Count);
     }
 
     private static UdpComNodeInfo load(String xml) {
