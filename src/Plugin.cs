@@ -106,7 +106,7 @@ namespace Calderix.Communication {
         udpComNodeInfo.Enabled = true;
         AddNode(udpComNodeInfo);
       }
-      catch {; }
+      catch { }
     }
 
     void srvloc_ServiceReply(object sender, SrvlocEventArgs e) {

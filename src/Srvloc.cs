@@ -62,7 +62,7 @@ namespace Calderix.Communication {
       udpClient.Client.Bind(ipEndPoint);
       clientList.Add(udpClient);
 
-      Thread thread = new Thread(new ParameterizedThreadStart(rxThreadLoop)) { Name = String.Format("Srvloc RX Thread {0}:{1}", localIp.ToString(), 0), IsBackground = true };
+      Thread thread = new Thread(new ParameterizedThreadStart(rxThreadLoop)) { Name = String.Format("Srvloc RX Thread {0}:{1}", localIp, 0), IsBackground = true };
       thread.Start(srvlocClient);
     }
 
@@ -139,7 +139,7 @@ namespace Calderix.Communication {
       run = true;
 
       foreach (IPAddress ip in Dns.GetHostAddresses(Dns.GetHostName())) {
-        if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
+        if (ip.AddressFamily == AddressFamily.InterNetwork) {
           try {
             createClient(ip);
           }

@@ -19,7 +19,6 @@ namespace Calderix.Communication {
       if (url.StartsWith("service:x-calderix://")) {
         String[] urlPart = url.Substring(21).Split(new char[] { ';' });
 
-        vars = new Dictionary<string, string>();
         // Parts without '=', or with an empty key or value, are skipped. A repeated key makes Add
         // throw out of the constructor.
         foreach (String s in urlPart) {
