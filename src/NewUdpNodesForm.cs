@@ -282,8 +282,7 @@ namespace Calderix.Communication {
     private void gridAddRows(object[] data) {
       try {
         if (grid.InvokeRequired) {
-          GridAddDelegate invokeDelegate = new GridAddDelegate(gridAddRows);
-          grid.BeginInvoke(invokeDelegate, new object[] { data });
+          grid.BeginInvoke(new GridAddDelegate(gridAddRows), new object[] { data });
         }
         else {
           grid.Rows.Add(data);
@@ -321,8 +320,7 @@ namespace Calderix.Communication {
     private void addNode(String remoteHost, int remotePort, int localPort, String description) {
       remoteHost = validateIpAddress(remoteHost);
       if (remoteHost != null && remotePort > 0) {
-        object[] obj = new object[] { remoteHost, remotePort, localPort, description };
-        gridAddRows(obj);
+        gridAddRows(new object[] { remoteHost, remotePort, localPort, description });
       }
     }
 

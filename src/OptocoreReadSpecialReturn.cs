@@ -46,7 +46,7 @@ namespace Calderix.Communication {
 
           // The Calderix flags are set only when board A holds the Calderix board and board B is
           // empty.
-          if (boardB ==boardEmpty && boardA== boardCalderix) {
+          if (boardB == boardEmpty && boardA == boardCalderix) {
             calderixNet = true;
             calderix = true;
           }
